@@ -273,8 +273,8 @@ namespace VelreNia
             if (sor == null) return;
             PlayerControllerB local = sor.localPlayerController;
             if (local == null || !local.isPlayerControlled) return;
-            float gr = GroundRadius();
-            // Squared-distance check against the ground dance radius around the anchor.
+            float gr = playerHeldBy != null ? HeldRadius() : GroundRadius();
+            // Squared-distance check against the dance radius around the anchor.
             if ((local.transform.position - anchor).sqrMagnitude > gr * gr) return;
             var controller = (local.GetComponent(tmeControllerType) as Component)
                 ?? (local.GetComponentInChildren(tmeControllerType, true) as Component);
@@ -938,7 +938,7 @@ namespace VelreNia
         {
             StartOfRound sor = StartOfRound.Instance;
             if (sor == null || sor.allPlayerScripts == null) return;
-            float gr = GroundRadius();
+            float gr = playerHeldBy != null ? HeldRadius() : GroundRadius();
             float gMaxSqr = gr * gr;
             for (int i = 0; i < sor.allPlayerScripts.Length; i++)
             {
