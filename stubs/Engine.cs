@@ -112,7 +112,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public int layer;
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject(string name = "New Game Object")
         {
@@ -129,7 +128,6 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() { return transform.GetComponent<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return transform.GetComponentsInChildren<T>(includeInactive); }
     }
 
@@ -456,7 +454,7 @@ namespace UnityEngine
         public Mesh sharedMesh;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -464,7 +462,7 @@ namespace UnityEngine
         public static CursorLockMode lockState;
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     public class GUIStyleState
     {

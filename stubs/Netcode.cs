@@ -10,12 +10,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public struct NetworkTime
     {
@@ -105,8 +105,6 @@ namespace Unity.Netcode
         {
             buffer = new Buffer { bytes = new byte[size], maxSize = Math.Max(size, maxSize) };
         }
-
-        public int Length => buffer.length;
 
         public void WriteValueSafe(in int value)
         {
