@@ -44,8 +44,8 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        public string Section, Key, Description;
-        public abstract string Serialized { get; set; }
+        internal string Section, Key, Description;
+        internal abstract string Serialized { get; set; }
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -61,7 +61,7 @@ namespace BepInEx.Configuration
             set { this.value = value; if (file.SaveOnConfigSet) file.Save(); }
         }
 
-        public override string Serialized
+        internal override string Serialized
         {
             get { return Convert.ToString(value, CultureInfo.InvariantCulture); }
             set { this.value = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture); }
@@ -72,12 +72,12 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<string, string> fromFile = new Dictionary<string, string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath { get; }
+        readonly string path;
         public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
+            path = configPath;
             if (File.Exists(configPath))
             {
                 string section = "";
@@ -111,7 +111,7 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             var lines = new List<string>();
             foreach (var group in entries.GroupBy(e => e.Section))
             {
@@ -124,7 +124,7 @@ namespace BepInEx.Configuration
                     lines.Add("");
                 }
             }
-            File.WriteAllLines(ConfigFilePath, lines);
+            File.WriteAllLines(path, lines);
         }
     }
 }

@@ -159,7 +159,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public enum Space { World, Self }
+    public enum Space { World }
 
     public class Transform : Component
     {
@@ -195,13 +195,12 @@ namespace UnityEngine
             }
         }
 
-        // Euler angles in degrees, applied z, x, then y, as the engine does.
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
+        // Euler angles in degrees, applied z, x, then y, as the engine does, about the world axes.
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
         {
             Quaternion e = Quaternion.AngleAxis(yAngle, Vector3.up) * Quaternion.AngleAxis(xAngle, new Vector3(1, 0, 0))
                 * Quaternion.AngleAxis(zAngle, new Vector3(0, 0, 1));
-            if (relativeTo == Space.Self) localRotation = localRotation * e;
-            else localRotation = parent == null ? e * localRotation : Quaternion.Inverse(parent.rotation) * e * rotation;
+            localRotation = parent == null ? e * localRotation : Quaternion.Inverse(parent.rotation) * e * rotation;
         }
     }
 
@@ -227,7 +226,7 @@ namespace UnityEngine
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
-            float len = (float)Math.Sqrt(axis.sqrMagnitude), half = angle * Mathf.Deg2Rad / 2f;
+            float len = (float)Math.Sqrt(axis.sqrMagnitude), half = (float)(angle * Math.PI / 360.0);
             float s = (float)Math.Sin(half) / len;
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
         }
@@ -270,7 +269,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float Deg2Rad = (float)(Math.PI / 180.0);
         public static float Abs(float v) { return Math.Abs(v); }
         public static float Floor(float v) { return (float)Math.Floor(v); }
         public static int FloorToInt(float v) { return (int)Math.Floor(v); }
@@ -430,8 +428,7 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public int vertexCount => vertices.Length;
+        public int vertexCount;
         public Bounds bounds;
     }
 

@@ -15,7 +15,7 @@ namespace Unity.Collections
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableFragmentedSequenced }
 
     public struct NetworkTime
     {
@@ -83,13 +83,13 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) { handlers[name] = callback; }
         public void UnregisterNamedMessageHandler(string name) { handlers.Remove(name); }
 
-        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        public void SendNamedMessage(string name, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             NetworkManager.Deliver(owner, p => p.LocalClientId == clientId, name, messageStream);
         }
 
         // Every peer but the sender.
-        public void SendNamedMessageToAll(string name, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        public void SendNamedMessageToAll(string name, FastBufferWriter messageStream, NetworkDelivery networkDelivery)
         {
             NetworkManager.Deliver(owner, p => true, name, messageStream);
         }
