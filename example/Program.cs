@@ -83,14 +83,15 @@ namespace VelreNia.Example
 
         static string Status(PlushBehaviour plush, EnemyAI[] enemies, params PlayerControllerB[] players)
         {
-            if (plush == null) return "plush destroyed";
+            string frozen = " frozen=[" + string.Join(",", enemies.Where(e => e.agent.isStopped).Select(e => e.name)) + "]";
+            string dancing = " dancing=[" + string.Join(",", players.Where(p => p.performingEmote).Select(p => p.playerUsername)) + "]";
+            if (plush == null) return "plush destroyed" + frozen + dancing;
             AudioSource source = plush.musicSource;
             string music = source.isPlaying ? "playing" : source.time > 0f ? "paused" : "stopped";
             return "music=" + music + " " + (plush.trackIndex + 1) + "/" + plush.playlist.Length + " t=" + source.time.ToString("F2")
                 + " volume=" + source.volume.ToString("F2") + " mute=" + source.mute
                 + " model=" + plush.model.localScale
-                + " frozen=[" + string.Join(",", enemies.Where(e => e.agent.isStopped).Select(e => e.name)) + "]"
-                + " dancing=[" + string.Join(",", players.Where(p => p.performingEmote).Select(p => p.playerUsername)) + "]"
+                + frozen + dancing
                 + (tmeInstalled ? " tme=" + TmeEmote(players[0]) : "")
                 + " dogDeaf=" + ((MouthDogAI)enemies[1]).hearNoiseCooldown.ToString("F2")
                 + " panel=" + (PlushUI.Visible ? "open" : "closed")

@@ -73,6 +73,8 @@ namespace VelreNia
         // Host-driven enemy filter sync over a named message.
         private const string FilterMessage = "VelreNiaEnemyFilter";
         private string hostFilterCsv;
+        // The handler is registered once per message name, so it serves every plush listed here.
+        private static readonly List<PlushBehaviour> syncedPlushes = new List<PlushBehaviour>();
         private static string filterRaw;
         private static readonly HashSet<string> filterSet = new HashSet<string>();
 
@@ -807,19 +809,24 @@ namespace VelreNia
                 var nm = Unity.Netcode.NetworkManager.Singleton;
                 if (nm == null || nm.CustomMessagingManager == null) return;
                 nm.CustomMessagingManager.RegisterNamedMessageHandler(FilterMessage, OnFilterMessage);
+                syncedPlushes.Add(this);
             }
             catch (Exception e) { Debug.LogWarning("[VelreNia] filter sync register failed: " + e.Message); }
         }
 
         public override void OnDestroy()
         {
+            // Frees frozen enemies and stops the dancers this plush started, as a pause does.
+            ReleaseAll();
             try
             {
                 var nm = Unity.Netcode.NetworkManager.Singleton;
-                if (nm != null && nm.CustomMessagingManager != null)
+                // The shared handler goes only with the last plush that registered it.
+                if (syncedPlushes.Remove(this) && syncedPlushes.Count == 0 && nm != null && nm.CustomMessagingManager != null)
                     nm.CustomMessagingManager.UnregisterNamedMessageHandler(FilterMessage);
             }
             catch { }
+            base.OnDestroy();
         }
 
         // Ask the host for the enemy filter (clients) or broadcast ours (host/server).
@@ -874,7 +881,7 @@ namespace VelreNia
                 byte[] bytes = new byte[len];
                 if (len > 0) reader.ReadBytesSafe(ref bytes, len);
                 string s = len > 0 ? System.Text.Encoding.UTF8.GetString(bytes) : "";
-                hostFilterCsv = s;
+                foreach (PlushBehaviour p in syncedPlushes) p.hostFilterCsv = s;
                 // Clearing the static cache forces the next EnemyAllowed call to re-parse, even if
                 // the text matches.
                 filterRaw = null; // force re-parse next time

@@ -10,7 +10,7 @@ namespace VelreNia.Tests
     public class DanceTests
     {
         [Fact]
-        public void TheModelAndThePlayersInRangeDanceUntilPaused()
+        public void TheModelAndThePlayersInRangeDanceUntilPausedOrDestroyed()
         {
             Harness.Load(Harness.NoTooManyEmotes);
             PlayerControllerB near = Scene.Player("Near", new Vector3(3, 0, 0));
@@ -30,6 +30,9 @@ namespace VelreNia.Tests
             Assert.Equal(Quaternion.identity, plush.model.localRotation);
             Assert.False(near.performingEmote);
             Assert.Equal(0, near.playerBodyAnimator.GetInteger("emoteNumber"));
+            Harness.Use(plush, 8);
+            Object.Destroy(plush.gameObject);
+            Assert.False(near.performingEmote);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace VelreNia.Tests
         }
 
         [Fact]
-        public void FrozenEnemiesAreReleasedOnPauseAndDestroyedOnesDropped()
+        public void FrozenEnemiesAreReleasedOnPauseOrDestroyAndDestroyedOnesDropped()
         {
             Harness.Load();
             EnemyAI kept = Scene.Enemy<EnemyAI>("Crawler", new Vector3(5, 0, 0));
@@ -49,6 +49,9 @@ namespace VelreNia.Tests
             Assert.False(kept.agent.isStopped);
             Assert.Equal(Vector3.one, kept.transform.Find("Body").localScale);
             Assert.Equal(0f, destroyed.agent.speed);
+            Harness.Use(plush, 2);
+            Object.Destroy(plush.gameObject);
+            Assert.False(kept.agent.isStopped);
 
             Harness.Load("[Enemies]", "EnemyDance = false");
             EnemyAI enemy = Scene.Enemy<EnemyAI>("Crawler", new Vector3(5, 0, 0));

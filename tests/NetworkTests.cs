@@ -7,22 +7,24 @@ using Xunit;
 
 namespace VelreNia.Tests
 {
-    // A host and a client peer in one process: the host's plush answers the client's request.
+    // A host and a client peer in one process: the host's plush answers the client's request. The
+    // client has two plushes; the second one registers the shared handler last.
     public class NetworkTests
     {
         EnemyAI crawler, giant;
         NetworkManager host;
-        PlushBehaviour clientPlush;
+        PlushBehaviour hostPlush, clientPlush, otherPlush;
 
         // The host's config filters to Crawler; the client's own config, loaded after the answer, is empty.
         void HostAndClient(string hostSync = "true")
         {
             Harness.Load("[Enemies]", "EnemyFilter = Crawler", "[Network]", "HostSync = " + hostSync);
             host = NetworkManager.Singleton;
-            Scene.Plush(new Vector3(100, 0, 0), 3f, 3f);
+            hostPlush = Scene.Plush(new Vector3(100, 0, 0), 3f, 3f);
             FrameLoop.Step();
             Scene.Make("ClientNetworkManager", Vector3.zero).AddComponent<NetworkManager>().StartClient();
             clientPlush = Harness.Plush();
+            otherPlush = Harness.Plush();
             crawler = Scene.Enemy<EnemyAI>("Crawler", new Vector3(3, 0, 0));
             giant = Scene.Enemy<EnemyAI>("Giant", new Vector3(4, 0, 0));
             clientPlush.ItemActivate(true, true);
@@ -50,7 +52,7 @@ namespace VelreNia.Tests
         }
 
         [Fact]
-        public void ABadLengthIsIgnoredAndNoHandlerListensWithoutSyncOrAfterDestroy()
+        public void ABadLengthIsIgnoredAndNoHandlerListensWithoutSyncOrAfterTheLastDestroy()
         {
             HostAndClient();
             string giants = "Giant" + new string(',', 4092);
@@ -58,9 +60,15 @@ namespace VelreNia.Tests
             FrameLoop.Run(2);
             Assert.False(giant.agent.isStopped);
 
-            Object.Destroy(clientPlush.gameObject);
+            Object.Destroy(otherPlush.gameObject);
             HostSends("Giant", 5);
-            Assert.DoesNotContain("host enemy filter = 'Giant'", Harness.Log);
+            FrameLoop.Run(7);
+            Assert.True(giant.agent.isStopped);
+
+            Object.Destroy(clientPlush.gameObject);
+            Object.Destroy(hostPlush.gameObject);
+            HostSends("Ox", 2);
+            Assert.DoesNotContain("host enemy filter = 'Ox'", Harness.Log);
 
             HostAndClient("false");
             Assert.DoesNotContain("host enemy filter", Harness.Log);
