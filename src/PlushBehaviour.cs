@@ -143,7 +143,7 @@ namespace VelreNia
         private static FieldInfo dogHearCooldown;
         private static bool dogFieldChecked;
 
-        private readonly Dictionary<EnemyAI, FrozenEnemy> frozenSpeeds = new Dictionary<EnemyAI, FrozenEnemy>();
+        private readonly Dictionary<EnemyAI, FrozenEnemy> frozenEnemies = new Dictionary<EnemyAI, FrozenEnemy>();
         private class FrozenEnemy
         {
             public float speed;
@@ -755,14 +755,14 @@ namespace VelreNia
 
         private void SpinFrozenEnemies()
         {
-            if (frozenSpeeds.Count == 0) return;
+            if (frozenEnemies.Count == 0) return;
             float speed = SpinSpeed();
             // A near-zero speed skips the spin and the bounce for all frozen enemies.
             if (Mathf.Abs(speed) < 0.01f) return;
             float step = speed * Time.deltaTime;
             float dt = Time.deltaTime;
             bool qBounce = ConfigEnemyQBounce != null ? ConfigEnemyQBounce() : enemyQBounce;
-            foreach (KeyValuePair<EnemyAI, FrozenEnemy> kv in frozenSpeeds)
+            foreach (KeyValuePair<EnemyAI, FrozenEnemy> kv in frozenEnemies)
             {
                 FrozenEnemy fe = kv.Value;
                 if (kv.Key == null || fe == null) continue;
@@ -896,13 +896,13 @@ namespace VelreNia
             if (!EnemyDance)
             {
                 // No enemy Q-bounce: release anyone we froze so enemies behave normally.
-                if (frozenSpeeds.Count > 0)
+                if (frozenEnemies.Count > 0)
                 {
                     // Keys are copied first because Unfreeze removes entries, and the dictionary
                     // cannot change while it is being enumerated.
-                    List<EnemyAI> keys = new List<EnemyAI>(frozenSpeeds.Keys);
+                    List<EnemyAI> keys = new List<EnemyAI>(frozenEnemies.Keys);
                     for (int i = 0; i < keys.Count; i++) Unfreeze(keys[i]);
-                    frozenSpeeds.Clear();
+                    frozenEnemies.Clear();
                 }
                 return;
             }
@@ -920,12 +920,12 @@ namespace VelreNia
                 // An enemy already in the map keeps its first entry, so its recorded agent speed
                 // stays the one from before it was frozen. Re-freezing would record 0 and leave it
                 // stopped after release.
-                if (frozenSpeeds.ContainsKey(enemy)) continue;
+                if (frozenEnemies.ContainsKey(enemy)) continue;
                 FrozenEnemy fe = new FrozenEnemy();
                 fe.speed = enemy.agent.speed;
                 fe.visual = FindVisual(enemy.transform);
                 if (fe.visual != null) fe.baseScale = fe.visual.localScale;
-                frozenSpeeds[enemy] = fe;
+                frozenEnemies[enemy] = fe;
                 enemy.agent.speed = 0f;
                 enemy.agent.isStopped = true;
                 if (logVerbose) Debug.Log("[VelreNia] enemy frozen: " + enemy.name + " visual=" + (fe.visual != null ? fe.visual.name : "none"));
@@ -933,7 +933,7 @@ namespace VelreNia
             // Entries to release are collected during the foreach and unfrozen after it, for the
             // same reason.
             toRelease.Clear();
-            foreach (KeyValuePair<EnemyAI, FrozenEnemy> kv in frozenSpeeds)
+            foreach (KeyValuePair<EnemyAI, FrozenEnemy> kv in frozenEnemies)
             {
                 if (kv.Key == null) toRelease.Add(kv.Key);
                 else if ((kv.Key.transform.position - anchor).sqrMagnitude > eMaxSqr * 1.15f) toRelease.Add(kv.Key);
@@ -967,9 +967,9 @@ namespace VelreNia
         {
             // A destroyed Unity object compares equal to null. Its entry is dropped without
             // touching its agent or visual.
-            if (e == null) { frozenSpeeds.Remove(e); return; }
+            if (e == null) { frozenEnemies.Remove(e); return; }
             FrozenEnemy fe;
-            if (frozenSpeeds.TryGetValue(e, out fe))
+            if (frozenEnemies.TryGetValue(e, out fe))
             {
                 if (e.agent != null)
                 {
@@ -977,7 +977,7 @@ namespace VelreNia
                     e.agent.isStopped = false;
                 }
                 if (fe.visual != null) fe.visual.localScale = fe.baseScale;
-                frozenSpeeds.Remove(e);
+                frozenEnemies.Remove(e);
             }
         }
 
@@ -989,9 +989,9 @@ namespace VelreNia
             tmeSlot = int.MinValue;
             // Copied for the same reason as in ApplyEnemies. Unfreeze restores each agent's speed
             // and visual scale before the map is cleared.
-            List<EnemyAI> keys = new List<EnemyAI>(frozenSpeeds.Keys);
+            List<EnemyAI> keys = new List<EnemyAI>(frozenEnemies.Keys);
             for (int i = 0; i < keys.Count; i++) Unfreeze(keys[i]);
-            frozenSpeeds.Clear();
+            frozenEnemies.Clear();
             StopTme();
             for (int i = 0; i < vanillaDancers.Count; i++)
             {
