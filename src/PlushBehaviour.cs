@@ -275,9 +275,9 @@ namespace VelreNia
             if (sor == null) return;
             PlayerControllerB local = sor.localPlayerController;
             if (local == null || !local.isPlayerControlled) return;
-            float gr = playerHeldBy != null ? HeldRadius() : GroundRadius();
+            float radius = playerHeldBy != null ? HeldRadius() : GroundRadius();
             // Squared-distance check against the dance radius around the anchor.
-            if ((local.transform.position - anchor).sqrMagnitude > gr * gr) return;
+            if ((local.transform.position - anchor).sqrMagnitude > radius * radius) return;
             var controller = (local.GetComponent(tmeControllerType) as Component)
                 ?? (local.GetComponentInChildren(tmeControllerType, true) as Component);
             bool ok = false;
@@ -465,15 +465,15 @@ namespace VelreNia
                 }
             }
             if (filterSet.Count == 0) return true;
-            string cls = e.GetType().Name.ToLowerInvariant();
-            string etn = e.enemyType != null && !string.IsNullOrEmpty(e.enemyType.enemyName) ? e.enemyType.enemyName.ToLowerInvariant() : "";
-            string obn = e.name.ToLowerInvariant();
+            string className = e.GetType().Name.ToLowerInvariant();
+            string enemyTypeName = e.enemyType != null && !string.IsNullOrEmpty(e.enemyType.enemyName) ? e.enemyType.enemyName.ToLowerInvariant() : "";
+            string objectName = e.name.ToLowerInvariant();
             foreach (string entry in filterSet)
             {
                 // Any entry may match the class name or enemyName exactly. Entries of 3 or more
                 // characters also match as substrings of those and of the GameObject name.
-                if (cls == entry || etn == entry) return true; // exact class/enemy name
-                if (entry.Length >= 3 && (cls.Contains(entry) || etn.Contains(entry) || obn.Contains(entry))) return true; // generic -> fuzzy
+                if (className == entry || enemyTypeName == entry) return true; // exact class/enemy name
+                if (entry.Length >= 3 && (className.Contains(entry) || enemyTypeName.Contains(entry) || objectName.Contains(entry))) return true; // generic -> fuzzy
             }
             return false;
         }
@@ -945,13 +945,13 @@ namespace VelreNia
         {
             StartOfRound sor = StartOfRound.Instance;
             if (sor == null || sor.allPlayerScripts == null) return;
-            float gr = playerHeldBy != null ? HeldRadius() : GroundRadius();
-            float gMaxSqr = gr * gr;
+            float radius = playerHeldBy != null ? HeldRadius() : GroundRadius();
+            float maxSqr = radius * radius;
             for (int i = 0; i < sor.allPlayerScripts.Length; i++)
             {
                 PlayerControllerB pcb = sor.allPlayerScripts[i];
                 if (pcb == null || !pcb.isPlayerControlled) continue;
-                if ((pcb.transform.position - anchor).sqrMagnitude > gMaxSqr) continue;
+                if ((pcb.transform.position - anchor).sqrMagnitude > maxSqr) continue;
                 if (pcb.playerBodyAnimator == null) continue;
                 // only (re)trigger when needed to avoid restarting the emote every tick
                 if (!pcb.performingEmote || pcb.playerBodyAnimator.GetInteger("emoteNumber") != emoteNumber)

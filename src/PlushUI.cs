@@ -74,17 +74,17 @@ namespace VelreNia
 
             // Shown as a whole percent, e.g. 0.9 -> "90%".
             GUI.Label(new Rect(box.x + 16, box.y + 52, 90, 24), "音量 " + Mathf.RoundToInt(Volume * 100) + "%", _label);
-            float nv = GUI.HorizontalSlider(new Rect(box.x + 110, box.y + 60, box.width - 140, 20), Volume, 0f, 1f);
+            float newVolume = GUI.HorizontalSlider(new Rect(box.x + 110, box.y + 60, box.width - 140, 20), Volume, 0f, 1f);
             // The 0.001 tolerance keeps repeated OnGUI passes from firing OnVolumeChanged when the
             // slider has not moved.
-            if (Mathf.Abs(nv - Volume) > 0.001f)
+            if (Mathf.Abs(newVolume - Volume) > 0.001f)
             {
-                Volume = nv;
+                Volume = newVolume;
                 if (OnVolumeChanged != null) OnVolumeChanged(Volume);   // 音量立即生效 = 预览
             }
 
-            bool nm = GUI.Toggle(new Rect(box.x + 16, box.y + 96, box.width - 32, 24), Mute, " 静音 (mute)");
-            if (nm != Mute) { Mute = nm; if (OnMuteChanged != null) OnMuteChanged(Mute); }
+            bool newMute = GUI.Toggle(new Rect(box.x + 16, box.y + 96, box.width - 32, 24), Mute, " 静音 (mute)");
+            if (newMute != Mute) { Mute = newMute; if (OnMuteChanged != null) OnMuteChanged(Mute); }
 
             GUI.Label(new Rect(box.x + 16, box.y + 126, box.width - 32, 34),
                 "怪物白名单请改 BepInEx/config/meow.VelreNiaItem.cfg", _label);
