@@ -229,7 +229,7 @@ namespace VelreNia
             var nm = Unity.Netcode.NetworkManager.Singleton;
             // Server time is used so every client falls into the same slot. Local Time.time is
             // only a fallback without a NetworkManager.
-            if (nm != null) now = (float)nm.ServerTime.TimeAsFloat;
+            if (nm != null) now = nm.ServerTime.TimeAsFloat;
             // Example: interval 6 s and server time 125.4 s give slot 20. The emote changes only
             // when the slot number changes.
             int slot = Mathf.FloorToInt(now / interval);
@@ -261,8 +261,8 @@ namespace VelreNia
                 {
                     object em = list[(start + k) % list.Count];
                     if (em == null) continue;
-                    if (tmeEmotePose != null && tmeEmotePose.GetValue(em) is bool && (bool)tmeEmotePose.GetValue(em)) continue;
-                    if (tmeEmoteNeedsProp != null && tmeEmoteNeedsProp.GetValue(em) is bool && (bool)tmeEmoteNeedsProp.GetValue(em)) continue;
+                    if (tmeEmotePose != null && tmeEmotePose.GetValue(em) is bool pose && pose) continue;
+                    if (tmeEmoteNeedsProp != null && tmeEmoteNeedsProp.GetValue(em) is bool needsProp && needsProp) continue;
                     return em;
                 }
                 return null;
@@ -278,8 +278,8 @@ namespace VelreNia
             float radius = playerHeldBy != null ? HeldRadius() : GroundRadius();
             // Squared-distance check against the dance radius around the anchor.
             if ((local.transform.position - anchor).sqrMagnitude > radius * radius) return;
-            var controller = (local.GetComponent(tmeControllerType) as Component)
-                ?? (local.GetComponentInChildren(tmeControllerType, true) as Component);
+            var controller = local.GetComponent(tmeControllerType)
+                ?? local.GetComponentInChildren(tmeControllerType, true);
             bool ok = false;
             if (controller != null)
             {
@@ -290,7 +290,7 @@ namespace VelreNia
                     object r = tmePerform.Invoke(controller, new object[] { emote, -1, false });
                     // Only a true return counts as success. Anything else, including an exception,
                     // falls through to the vanilla emote below.
-                    ok = r is bool && (bool)r;
+                    ok = r is bool performed && performed;
                 }
                 catch (Exception e)
                 {
